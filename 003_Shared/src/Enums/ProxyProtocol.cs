@@ -1,0 +1,9 @@
+namespace Shared.Enums
+{
+    public enum ProxyProtocol
+    {
+        HTTP,
+        SOCKS4,
+        SOCKS5
+    }
+}
