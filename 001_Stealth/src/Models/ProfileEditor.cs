@@ -564,7 +564,7 @@ namespace Stealth.Models
                         }
                         else
                         {
-                            ObjectHelper.SaveObject<Cookie[]>(path, getCookiesCall.Data);
+                            ObjectHelper.SaveObject(path, getCookiesCall.Data);
                         }
                         var closeCall = await profile.ChromeInstance.Close();
                         if (!closeCall.Success)

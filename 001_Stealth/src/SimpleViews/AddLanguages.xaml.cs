@@ -2,7 +2,7 @@ using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using System.Collections.Generic;
 using System.Windows;
-using Stealth.Services;
+using Stealth.Models;
 
 namespace Stealth.SimpleViews;
 

@@ -1,9 +1,6 @@
 using Stealth.Models;
-using Stealth.Services;
-using Stealth.Services.FolderData;
 using Stealth.Entities;
 using Stealth.Enums;
-using Stealth.Utils;
 using EasyMvvm.Core;
 using MahApps.Metro.Controls.Dialogs;
 using Newtonsoft.Json.Linq;

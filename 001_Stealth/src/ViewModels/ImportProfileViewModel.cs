@@ -3,7 +3,6 @@ using MahApps.Metro.Controls.Dialogs;
 using Newtonsoft.Json.Linq;
 using Stealth.Entities;
 using Stealth.Models;
-using Stealth.Services.Logger;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,12 +1,10 @@
 using Stealth.Entities;
 using Stealth.Enums;
 using Stealth.Models;
-using Stealth.Utils;
 using Stealth.Views;
 using EasyMvvm.Core;
 using System;
 using System.Collections.Generic;
-using Stealth.Services;
 
 namespace Stealth.ViewModels;
 
