@@ -5,6 +5,7 @@ using CookiesManager;
 using Newtonsoft.Json.Linq;
 using Shared;
 using Shared.Models;
+using Stealth.Helpers;
 
 namespace Stealth.Extensions
 {
@@ -47,7 +48,7 @@ namespace Stealth.Extensions
                 }
                 catch (Exception ex)
                 {
-                    string message = (string)System.Windows.Application.Current.FindResource("lang_message_FailedToConvertCookieObject");
+                    string message = LocalizeHelper.Get("lang_message_FailedToConvertCookieObject");
                     errorsList.Add($"{message} {obj}{Environment.NewLine}{ex.Message}");
                 }
             }

@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using CookiesManager;
 using Shared;
 using Shared.Models;
+using Stealth.Helpers;
 
 namespace Stealth.Extensions
 {
@@ -45,7 +46,7 @@ namespace Stealth.Extensions
                 }
                 catch (Exception ex)
                 {
-                    string message = (string)System.Windows.Application.Current.FindResource("lang_message_FailedToConvertCookieString");
+                    string message = LocalizeHelper.Get("lang_message_FailedToConvertCookieString");
                     errorsList.Add($"{message} {s}{Environment.NewLine}{ex.Message}");
                 }
             }
