@@ -173,6 +173,10 @@ namespace Stealth.Etc
             {
                 param.Remove("expires");
             }
+            if (cookie.SourcePort <= 0)
+            {
+                param.Remove("sourcePort");
+            }
             foreach (var name in new[] { "sameSite", "sourceScheme" })
             {
                 if (string.IsNullOrEmpty((string)param[name]))

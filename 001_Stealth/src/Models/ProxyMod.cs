@@ -36,8 +36,9 @@ namespace Stealth.Models
 
         public async Task StopAsync()
         {
-            await Tracker.StopAsync();
-            await SiteRanker.DisposeAsync();
+            // The program waits for this on the UI thread at exit, so nothing may resume there.
+            await Tracker.StopAsync().ConfigureAwait(false);
+            await SiteRanker.DisposeAsync().ConfigureAwait(false);
         }
 
         /// <summary>
