@@ -29,16 +29,6 @@ static class Helpers
         return path;
     }
 
-    /// <summary>A loopback port that nothing listens on.</summary>
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     /// <summary>An IP site on 127.0.0.1 that answers with the caller's address.</summary>
     public static async Task<WebApplication> StartEchoSite()
     {

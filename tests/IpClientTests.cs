@@ -1,6 +1,7 @@
 using System.Net;
 using IpApiClient.Client;
 using IpApiStandIn;
+using Stealth.Helpers;
 using Xunit;
 
 // Some tests point HttpClient.DefaultProxy at a stand-in, so tests run one at a time.
@@ -37,7 +38,7 @@ public class IpClientTests
     public void GetIpInfo_WithNothingListening_ReturnsAnError()
     {
         var oldProxy = HttpClient.DefaultProxy;
-        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + Helpers.FreePort());
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + PortFinder.GetFreeTcpPort());
         try
         {
             using var client = new IpClient();

@@ -3,6 +3,7 @@ using Shared.Models;
 using Stealth.Entities;
 using Stealth.Models;
 using Stealth.ProxyTracker;
+using Stealth.Helpers;
 using Xunit;
 
 namespace Tests;
@@ -49,7 +50,7 @@ public class ProxyTrackerJobTests
     {
         await using var echo = await Helpers.StartEchoSite();
         var proxyMod = new ProxyMod(() => { }, _ => { }, new[] { echo.Urls.First() + "/" });
-        var proxy = HttpProxy(Helpers.FreePort());
+        var proxy = HttpProxy(PortFinder.GetFreeTcpPort());
         proxy.ExternalIp = "203.0.113.7";
         var profile = new Profile { ProfilePath = Path.Combine(Helpers.TempFolder(), "p2"), Proxy = proxy };
         var failed = new List<Profile>();
@@ -70,7 +71,7 @@ public class ProxyTrackerJobTests
         using var forward = new ForwardProxy("127.0.0.4");
         var proxyMod = new ProxyMod(() => { }, _ => { }, new[] { echo.Urls.First() + "/" });
         var good = HttpProxy(forward.Port);
-        var refusing = HttpProxy(Helpers.FreePort());
+        var refusing = HttpProxy(PortFinder.GetFreeTcpPort());
 
         await proxyMod.CheckProxy(good);
         await proxyMod.CheckProxy(refusing);

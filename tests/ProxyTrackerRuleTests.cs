@@ -2,6 +2,7 @@ using Shared.Enums;
 using Shared.Models;
 using Stealth.Entities;
 using Stealth.ProxyTracker;
+using Stealth.Helpers;
 using Xunit;
 
 namespace Tests;
@@ -77,7 +78,7 @@ public class ProxyTrackerRuleTests
     [Fact]
     public async Task Resolver_RefusesAnUnsupportedProtocolBeforeAnyRequest()
     {
-        var resolver = new HttpExternalIpResolver(fallbackUrls: new[] { "http://127.0.0.1:" + Helpers.FreePort() + "/" });
+        var resolver = new HttpExternalIpResolver(fallbackUrls: new[] { "http://127.0.0.1:" + PortFinder.GetFreeTcpPort() + "/" });
         var proxy = new Proxy { Host = "127.0.0.1", Port = 1080, ProxyProtocol = ProxyProtocol.SOCKS4 };
         await Assert.ThrowsAsync<NotSupportedException>(() => resolver.ResolveAsync(proxy, default));
     }

@@ -2,7 +2,6 @@ using CookiesManager;
 using MasterDevs.ChromeDevTools.Protocol.Chrome.Network;
 using Newtonsoft.Json.Linq;
 using Shared;
-using Shared.Enums;
 using Stealth.Entities;
 using Stealth.Extensions;
 using Stealth.Helpers;
@@ -58,7 +57,7 @@ namespace Stealth.Etc
             startInfo.ArgumentList.Add($"--remote-debugging-port={port}");
             if (profile.Proxy != null)
             {
-                string scheme = profile.Proxy.ProxyProtocol == ProxyProtocol.HTTP ? "http" : profile.Proxy.ProxyProtocol.ToString().ToLower();
+                string scheme = profile.Proxy.ProxyProtocol.ToString().ToLower();
                 startInfo.ArgumentList.Add($"--proxy-server={scheme}://{profile.Proxy.Host}:{profile.Proxy.Port}");
             }
             var process = Process.Start(startInfo);
