@@ -1,6 +1,10 @@
 using System.Collections.Specialized;
+using System.Diagnostics;
+using System.Net.WebSockets;
+using System.Text;
 using MasterDevs.ChromeDevTools.Protocol.Chrome.Network;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Stealth.Entities;
 using Stealth.Enums;
 using Stealth.Etc;
@@ -11,7 +15,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// The cookie jobs through Global.OpenProfile, with Debian's chromium standing in for the bundled
+/// The cookie jobs and the profile's browser settings through Global.OpenProfile, with Debian's chromium standing in for the bundled
 /// browser (.ci/run installs it).
 /// </summary>
 public class CookieTests
@@ -82,5 +86,45 @@ public class CookieTests
         var back = await ImportThenExport(chrome => chrome.SetCookies(cookies));
 
         Assert.Equal(JsonConvert.SerializeObject(cookies.OrderBy(c => c.Name)), JsonConvert.SerializeObject(back.OrderBy(c => c.Name)));
+    }
+
+    [Fact]
+    public async Task ProfileAcceptLanguagesAndTimeZone_ReachTheBrowsersPages()
+    {
+        var profile = new Profile
+        {
+            ProfilePath = Path.Combine(Helpers.TempFolder(), "profile"),
+            AcceptLanguages = "de-DE,de;q=0.9,en;q=0.8",
+            TimeZone = "Tokyo Standard Time"
+        };
+        Assert.True((await Helpers.Global.OpenProfile(profile, OpenProfileMode.CookiesImport)).Success);
+        try
+        {
+            var seen = await EvaluateInPage(profile.ChromeInstance.ChromeProcess.Process,
+                "JSON.stringify([navigator.languages, Intl.DateTimeFormat().resolvedOptions().timeZone])");
+            Assert.Equal("""[["de-DE","de","en"],"Asia/Tokyo"]""", seen);
+        }
+        finally
+        {
+            await profile.ChromeInstance.Close();
+        }
+    }
+
+    /// <summary>Evaluates a script in the browser's open page through its DevTools port.</summary>
+    static async Task<string> EvaluateInPage(Process browser, string expression)
+    {
+        var port = browser.StartInfo.ArgumentList.Single(a => a.StartsWith("--remote-debugging-port=")).Split('=')[1];
+        using var http = new HttpClient(new HttpClientHandler { UseProxy = false });
+        var page = JArray.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/json/list")).First(t => (string)t["type"] == "page");
+        using var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri((string)page["webSocketDebuggerUrl"]), default);
+        var request = new JObject
+        {
+            ["id"] = 1, ["method"] = "Runtime.evaluate", ["params"] = new JObject { ["expression"] = expression, ["returnByValue"] = true }
+        };
+        await socket.SendAsync(Encoding.UTF8.GetBytes(request.ToString()), WebSocketMessageType.Text, true, default);
+        var buffer = new byte[64 * 1024];
+        var received = await socket.ReceiveAsync(buffer, default);
+        return (string)JObject.Parse(Encoding.UTF8.GetString(buffer, 0, received.Count))["result"]["result"]["value"];
     }
 }

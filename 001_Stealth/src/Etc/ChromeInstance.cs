@@ -46,8 +46,8 @@ namespace Stealth.Etc
         public ChromeProcess ChromeProcess { get; }
 
         /// <summary>
-        /// Starts the browser on the profile's folder with a DevTools port, and the profile's proxy
-        /// when it has one, and waits until DevTools answers.
+        /// Starts the browser on the profile's folder with a DevTools port, and the profile's proxy,
+        /// language, accept-languages and time zone where set, and waits until DevTools answers.
         /// </summary>
         public static async Task<ChromeInstance> Start(Profile profile)
         {
@@ -59,6 +59,20 @@ namespace Stealth.Etc
             {
                 string scheme = profile.Proxy.ProxyProtocol.ToString().ToLower();
                 startInfo.ArgumentList.Add($"--proxy-server={scheme}://{profile.Proxy.Host}:{profile.Proxy.Port}");
+            }
+            if (!string.IsNullOrEmpty(profile.Localization))
+            {
+                startInfo.ArgumentList.Add($"--lang={profile.Localization}");
+            }
+            if (!string.IsNullOrEmpty(profile.AcceptLanguages))
+            {
+                // The browser takes the languages without their q-values and weighs them itself.
+                startInfo.ArgumentList.Add($"--accept-lang={string.Join(",", profile.AcceptLanguages.Split(',').Select(l => l.Split(';')[0].Trim()))}");
+            }
+            var timeZone = TZService.TZs.FirstOrDefault(tz => tz.Value == profile.TimeZone);
+            if (timeZone?.UTC.Count > 0)
+            {
+                startInfo.Environment["TZ"] = timeZone.UTC[0];
             }
             var process = Process.Start(startInfo);
             try
