@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Shared.Enums;
 using Shared.Models;
 using Stealth.Entities;
@@ -65,13 +66,14 @@ public class ProxyTrackerJobTests
     }
 
     [Fact]
-    public async Task CheckProxy_WritesTheExternalIpOrTheError()
+    public async Task CheckProxy_WritesAndSavesTheExternalIpOrTheError()
     {
         await using var echo = await Helpers.StartEchoSite();
         using var forward = new ForwardProxy("127.0.0.4");
-        var proxyMod = new ProxyMod(() => { }, _ => { }, new[] { echo.Urls.First() + "/" });
         var good = HttpProxy(forward.Port);
         var refusing = HttpProxy(PortFinder.GetFreeTcpPort());
+        var saved = new List<string>();
+        var proxyMod = new ProxyMod(() => saved.Add(JsonConvert.SerializeObject(new[] { good, refusing })), _ => { }, new[] { echo.Urls.First() + "/" });
 
         await proxyMod.CheckProxy(good);
         await proxyMod.CheckProxy(refusing);
@@ -80,5 +82,7 @@ public class ProxyTrackerJobTests
         Assert.Null(refusing.ExternalIp);
         Assert.NotNull(refusing.LastError);
         Assert.NotNull(refusing.LastCheckedUtc);
+        // Each result is saved once it is written.
+        Assert.Equal(JsonConvert.SerializeObject(new[] { good, refusing }), saved.Last());
     }
 }

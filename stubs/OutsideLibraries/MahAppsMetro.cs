@@ -1,5 +1,5 @@
 // Stand-in for the MahApps.Metro library (not its code): a plain window that takes the theme's
-// colours, and its message dialog.
+// colours, its border in the accent colour, and its message dialog.
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -11,6 +11,8 @@ namespace MahApps.Metro.Controls
         {
             SetResourceReference(BackgroundProperty, "ThemeBackgroundBrush");
             SetResourceReference(ForegroundProperty, "ThemeForegroundBrush");
+            SetResourceReference(BorderBrushProperty, "AccentBrush");
+            BorderThickness = new Thickness(1);
         }
     }
 }

@@ -171,7 +171,8 @@ namespace Stealth.Models
         }
 
         /// <summary>
-        /// Opens the selected profile's browser, unless it runs already or is beyond the free limit.
+        /// Opens the selected profile's browser, unless it runs already or is beyond the free limit,
+        /// showing the busy status meanwhile.
         /// </summary>
         public async void OpenSelectedProfile()
         {
@@ -180,7 +181,11 @@ namespace Stealth.Models
             {
                 return;
             }
+            IsBusy = true;
+            ProcessStatus = LocalizeHelper.Get("lang_profiles_editor_StartBrowser");
             var call = await OpenProfile(profile, OpenProfileMode.Normal);
+            IsBusy = false;
+            ProcessStatus = null;
             if (!call.Success)
             {
                 OnSendMessage(LocalizeHelper.Get("lang_profiles_editor_UnableToOpenBrowserProfile") + Environment.NewLine + call.Error.Message);

@@ -501,7 +501,7 @@ namespace Stealth.Models
             }
         }
         /// <summary>
-        /// Returns the error from a failed open or close. A thrown exception is logged and
+        /// Shows and returns the error from a failed open or close. A thrown exception is logged and
         /// reported, and the browser process is killed; the returned result then carries no error.
         /// </summary>
         public async Task<CallResult> CookiesExport()
@@ -595,6 +595,10 @@ namespace Stealth.Models
             ProcessStatus = null;
             profile.ProfileState = ProfileState.Closed;
             profile.ChromeInstance = null;
+            if (!result.Success)
+            {
+                OnSendMessage(LocalizeHelper.Get("lang_message_ExceptionWhileTryingToExportCookies") + Environment.NewLine + result.Error.Message);
+            }
             return result;
         }
         /// <summary>

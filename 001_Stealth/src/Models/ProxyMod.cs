@@ -10,11 +10,14 @@ namespace Stealth.Models
     /// </summary>
     public class ProxyMod
     {
-        /// <param name="saveProfiles">Saves the profiles after a new local IP.</param>
+        readonly Action saveProfiles;
+
+        /// <param name="saveProfiles">Saves the profiles after a new local IP or a proxy check.</param>
         /// <param name="sendMessage">Shows a message to the user.</param>
         /// <param name="ipSites">The IP sites; by default HttpExternalIpResolver.DefaultFallbackUrls.</param>
         public ProxyMod(Action saveProfiles, Action<string> sendMessage, IEnumerable<string> ipSites = null)
         {
+            this.saveProfiles = saveProfiles;
             ipSites ??= HttpExternalIpResolver.DefaultFallbackUrls;
             // Proxy changes run on the thread that built this, the UI thread in the program.
             var context = SynchronizationContext.Current;
@@ -42,7 +45,7 @@ namespace Stealth.Models
         }
 
         /// <summary>
-        /// Resolves the proxy's external IP once and writes the result to it.
+        /// Resolves the proxy's external IP once, writes the result to it and saves the profiles.
         /// </summary>
         public async Task CheckProxy(Proxy proxy)
         {
@@ -56,6 +59,7 @@ namespace Stealth.Models
                 proxy.LastError = ex.Message;
             }
             proxy.LastCheckedUtc = DateTime.UtcNow;
+            saveProfiles();
         }
     }
 }
