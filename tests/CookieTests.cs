@@ -110,21 +110,32 @@ public class CookieTests
         }
     }
 
-    /// <summary>Evaluates a script in the browser's open page through its DevTools port.</summary>
+    /// <summary>
+    /// Evaluates a script in the browser's open page through its DevTools port, again while the
+    /// newly started browser still navigates that page.
+    /// </summary>
     static async Task<string> EvaluateInPage(Process browser, string expression)
     {
         var port = browser.StartInfo.ArgumentList.Single(a => a.StartsWith("--remote-debugging-port=")).Split('=')[1];
         using var http = new HttpClient(new HttpClientHandler { UseProxy = false });
-        var page = JArray.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/json/list")).First(t => (string)t["type"] == "page");
-        using var socket = new ClientWebSocket();
-        await socket.ConnectAsync(new Uri((string)page["webSocketDebuggerUrl"]), default);
-        var request = new JObject
+        for (int attempt = 1; ; attempt++)
         {
-            ["id"] = 1, ["method"] = "Runtime.evaluate", ["params"] = new JObject { ["expression"] = expression, ["returnByValue"] = true }
-        };
-        await socket.SendAsync(Encoding.UTF8.GetBytes(request.ToString()), WebSocketMessageType.Text, true, default);
-        var buffer = new byte[64 * 1024];
-        var received = await socket.ReceiveAsync(buffer, default);
-        return (string)JObject.Parse(Encoding.UTF8.GetString(buffer, 0, received.Count))["result"]["result"]["value"];
+            var page = JArray.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/json/list")).First(t => (string)t["type"] == "page");
+            using var socket = new ClientWebSocket();
+            await socket.ConnectAsync(new Uri((string)page["webSocketDebuggerUrl"]), default);
+            var request = new JObject
+            {
+                ["id"] = 1, ["method"] = "Runtime.evaluate", ["params"] = new JObject { ["expression"] = expression, ["returnByValue"] = true }
+            };
+            await socket.SendAsync(Encoding.UTF8.GetBytes(request.ToString()), WebSocketMessageType.Text, true, default);
+            var buffer = new byte[64 * 1024];
+            var received = await socket.ReceiveAsync(buffer, default);
+            var answer = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, received.Count));
+            if (answer["result"] != null || attempt == 20)
+            {
+                return (string)answer["result"]?["result"]?["value"] ?? answer.ToString();
+            }
+            await Task.Delay(250);
+        }
     }
 }
