@@ -82,7 +82,7 @@ public class ProxyTrackerJobTests
         Assert.Null(refusing.ExternalIp);
         Assert.NotNull(refusing.LastError);
         Assert.NotNull(refusing.LastCheckedUtc);
-        // Each result is saved once it is written.
+        // The results are in the last save, made after they were written.
         Assert.Equal(JsonConvert.SerializeObject(new[] { good, refusing }), saved.Last());
     }
 }
