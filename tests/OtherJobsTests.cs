@@ -81,7 +81,8 @@ public class OtherJobsTests
     {
         _ = Helpers.Global;
         var moscow = Assert.Single(TZService.TZs, t => t.Value == "Russian Standard Time");
-        Assert.Equal((3, "MSK", "Europe/Moscow"), (moscow.Offset, moscow.Abbr, moscow.UTC.Single()));
+        Assert.Equal((3d, "MSK", "Europe/Moscow"), (moscow.Offset, moscow.Abbr, moscow.UTC.Single()));
+        Assert.Equal(5.5, TZService.TZs.Single(t => t.Abbr == "IST").Offset);
     }
 
     [Fact]
@@ -140,11 +141,21 @@ public class OtherJobsTests
         var asyncTarget = Helpers.TempFolder();
 
         IOHelper.DirectoryCopy(source, target, true);
-        await IOHelper.DirectoryCopyAsync(source, asyncTarget, true);
+        // A file that a running browser holds open is still copied.
+        using (File.Open(Path.Combine(source, "top.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+        {
+            await IOHelper.DirectoryCopyAsync(source, asyncTarget, true);
+        }
 
         Assert.True(File.Exists(Path.Combine(target, "sub", "deeper", "file.txt")));
         Assert.True(File.Exists(Path.Combine(asyncTarget, "sub", "deeper", "file.txt")));
+        Assert.Equal("{}", File.ReadAllText(Path.Combine(asyncTarget, "top.txt")));
         Assert.Throws<IOException>(() => IOHelper.DirectoryCopy(source, target, true));
         await IOHelper.DirectoryCopyAsync(source, target, true);
+
+        // A file that cannot be written fails the async copy too.
+        var blocked = Helpers.TempFolder();
+        Directory.CreateDirectory(Path.Combine(blocked, "top.txt"));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => IOHelper.DirectoryCopyAsync(source, blocked, true));
     }
 }

@@ -87,7 +87,7 @@ namespace Stealth.Helpers
             {
                 string temppath = Path.Combine(destDirName, file.Name);
                 // Files are copied one at a time. Unlike DirectoryCopy, this overwrites existing
-                // files and never throws for a single file.
+                // files; a file that fails to copy throws.
                 await CopyFileAsync(file.FullName, temppath);
             }
 
@@ -111,9 +111,9 @@ namespace Stealth.Helpers
         {
             try
             {
-                // File.Open with only a mode asks for read-write access and no sharing. A file
-                // held open by another process, or a read-only file, fails here.
-                using (Stream source = File.Open(sourcePath, FileMode.Open))
+                // Read access only, sharing with writers, so a read-only file or one held open by
+                // a running browser is still copied.
+                using (Stream source = File.Open(sourcePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     // File.Create truncates an existing destination file.
                     using (Stream destination = File.Create(destinationPath))
@@ -124,9 +124,10 @@ namespace Stealth.Helpers
             }
             catch (Exception ex)
             {
-                // The failure is only logged. The caller carries on and cannot tell that this file
-                // was skipped or left partly written.
+                // The failure is logged and passed on, so the caller learns that this file was
+                // skipped or left partly written.
                 Log.Write(ex);
+                throw;
             }
         }
 

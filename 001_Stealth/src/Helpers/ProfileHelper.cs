@@ -160,8 +160,7 @@ namespace Stealth.Helpers
                 {
                     string temppath = Path.Combine(destDirName, file.Name);
                     await IOHelper.CopyFileAsync(file.FullName, temppath);
-                    // CopyFileAsync swallows per-file errors, so the counter also counts files
-                    // that failed.
+                    // A file that fails to copy throws, and the import ends with that error.
                     setCounter(++copiedFilesCount);
                 }
 

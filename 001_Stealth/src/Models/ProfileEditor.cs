@@ -437,6 +437,10 @@ namespace Stealth.Models
                             profile.ChromeInstance = null;
                         }
                     }
+                    else
+                    {
+                        return;
+                    }
                 }
                 // The browser is closed only if it was started. A failed close is reported, but
                 // the reset below still runs.
@@ -576,6 +580,12 @@ namespace Stealth.Models
                     {
                         result.Error = getCookiesCall.Error;
                     }
+                }
+                else
+                {
+                    // A cancel leaves the profile and any running browser as they were.
+                    IsBusy = false;
+                    return result;
                 }
             }
             catch (Exception ex)

@@ -33,7 +33,7 @@ namespace Stealth.Models
                 {
                     string value = item.Value<string>("value");
                     string abbr = item.Value<string>("abbr");
-                    int offset = item.Value<int>("offset");
+                    double offset = item.Value<double>("offset");
                     string isDST = item.Value<string>("isdst");
                     string text = item.Value<string>("text");
                     var utcFromFile = item["utc"];

@@ -39,7 +39,7 @@ internal sealed class DefaultSiteLatencyProbe : ISiteLatencyProbe
 		catch
 		{
 			// Cancellation via ct also lands here as null. RankOnceAsync notices it when it checks
-			// ct before the next site.
+			// ct before the next site or after the last one.
 			return null;
 		}
 	}
@@ -129,6 +129,7 @@ internal sealed class ExternalIpSiteRanker : IExternalIpSiteOrderProvider, Syste
 			}
 			probes.Add((url, latency));
 		}
+		ct.ThrowIfCancellationRequested();
 
 		// Доступные — по возрастанию задержки (при равенстве — исходный порядок); недоступные — в конце.
 		var ranked = probes.OrderBy(p => p.Latency.HasValue ? 0 : 1).ThenBy(p => p.Latency ?? TimeSpan.Zero).Select(p => p.Url).ToArray();

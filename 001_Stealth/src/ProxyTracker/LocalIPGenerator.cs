@@ -34,18 +34,25 @@ internal class LocalIPGenerator
 
     public string GetOrCreate(string profileId)
     {
-        // The same id gets the same address until Forget releases it.
-        byte octet = _assigned.GetOrAdd(profileId, _ => GenerateUniqueOctet());
+        // The same id gets the same address until Forget releases it. The lock keeps the free-octet
+        // check and the store together, so two ids never get the same octet.
+        lock (_assigned)
+        {
+            byte octet = _assigned.GetOrAdd(profileId, _ => GenerateUniqueOctet());
 
-        return $"{_subnetPrefix}.{octet}";
+            return $"{_subnetPrefix}.{octet}";
+        }
     }
 
     public string Regenerate(string profileId)
     {
-        byte octet = GenerateUniqueOctet();
-        _assigned[profileId] = octet;
+        lock (_assigned)
+        {
+            byte octet = GenerateUniqueOctet();
+            _assigned[profileId] = octet;
 
-        return $"{_subnetPrefix}.{octet}";
+            return $"{_subnetPrefix}.{octet}";
+        }
     }
 
     public void Forget(string profileId)

@@ -9,7 +9,7 @@ namespace Shared.Models
     {
         public string Value { get; set; }
         public string Abbr { get; set; }
-        public int Offset { get; set; }
+        public double Offset { get; set; }
         public string IsDST { get; set; }
         public string Text { get; set; }
         public List<string> UTC { get; set; }
