@@ -220,9 +220,10 @@ namespace Stealth.Models
                         {
                             Directory.CreateDirectory(destFolder);
                         }
-                        // File.Copy throws if a file with that name already exists. The empty
-                        // catch swallows that, and the relative path is still stored.
-                        File.Copy(dialog.FileName, destFile);
+                        // An older image with that name is replaced. Picking an image from the
+                        // avatars folder itself makes File.Copy throw; the empty catch swallows
+                        // that, and the relative path is still stored.
+                        File.Copy(dialog.FileName, destFile, true);
                     }
                     catch { }
                     // The relative path, e.g. avatars\me.png, is stored so the avatar moves with
