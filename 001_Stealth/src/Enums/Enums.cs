@@ -6,12 +6,9 @@ namespace Stealth.Enums
         Edit
     }
 
-    /// <summary>
-    /// Cookie file format. Netsсape is spelled with a Cyrillic 'с', as the code names it.
-    /// </summary>
     public enum CookieFormat
     {
-        Netsсape,
+        Netscape,
         Stealth
     }
 

@@ -374,7 +374,7 @@ namespace Stealth.Models
             try
             {
                 Log.Trace(nameof(CookiesImport));
-                if (CookieFormat == CookieFormat.Netsсape)
+                if (CookieFormat == CookieFormat.Netscape)
                 {
                     var stringCol = GetStringCollectionFromFile(out var path);
                     // A cancelled dialog or an empty file returns before IsBusy is set, so there
@@ -486,8 +486,8 @@ namespace Stealth.Models
         /// </summary>
         private async Task EnsuresCreateProfile(Profile profile)
         {
-            var cookievFile = Path.Combine(profile.ProfilePath, @"Default\Network\Cookies");
-            if (!File.Exists(cookievFile))
+            var cookiesFile = Path.Combine(profile.ProfilePath, @"Default\Network\Cookies");
+            if (!File.Exists(cookiesFile))
             {
                 await Services.Global.OpenProfile(profile, OpenProfileMode.Normal);
                 var closeCall = await profile.ChromeInstance.Close();
@@ -517,7 +517,7 @@ namespace Stealth.Models
             {
                 Log.Trace(nameof(CookiesExport));
                 WinForms.SaveFileDialog dialog = new WinForms.SaveFileDialog();
-                if (CookieFormat == CookieFormat.Netsсape)
+                if (CookieFormat == CookieFormat.Netscape)
                 {
                     dialog.Filter = "Text Files | *.txt";
                     dialog.DefaultExt = "txt";
@@ -546,7 +546,7 @@ namespace Stealth.Models
                     {
                         // записываем куки в файл.
                         string content = "";
-                        if (CookieFormat == Enums.CookieFormat.Netsсape)
+                        if (CookieFormat == CookieFormat.Netscape)
                         {
                             foreach (var cookie in getCookiesCall.Data)
                             {
@@ -631,7 +631,7 @@ namespace Stealth.Models
                     var sr = new StreamReader(path);
                     while ((line = sr.ReadLine()) != null)
                     {
-                        if (line != String.Empty && line != "" && line != null)
+                        if (line != String.Empty)
                         {
                             coll.Add(line);
                         }
