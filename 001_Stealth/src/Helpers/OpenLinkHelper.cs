@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using Stealth.Models;
@@ -10,8 +9,6 @@ namespace Stealth.Helpers
     {
         public static void GoLink(string url)
         {
-            List<string> args = new List<string>() { url };
-
             //Try start url
             try
             {
@@ -31,7 +28,7 @@ namespace Stealth.Helpers
                 {
                     // This path is relative to the working directory. The url is not quoted, so a
                     // space in it splits it into several arguments.
-                    Process.Start(new ProcessStartInfo(Directory.GetCurrentDirectory() + "\\chr\\chrome.exe", string.Join(" ", args)));
+                    Process.Start(new ProcessStartInfo(Directory.GetCurrentDirectory() + "\\chr\\chrome.exe", url));
                 }
                 catch (Exception e)
                 {

@@ -31,9 +31,9 @@ namespace Stealth.Helpers
         /// <param name="profile"></param>
         /// <param name="selectedPath"></param>
         /// <returns></returns>
-        internal static async Task<CallResult> Import(Entities.Profile profile, string selectedPath, Action<int> setConter_, Func<bool> isNeedStop_)
+        internal static async Task<CallResult> Import(Entities.Profile profile, string selectedPath, Action<int> setCounter_, Func<bool> isNeedStop_)
         {
-            setCounter = setConter_;
+            setCounter = setCounter_;
             isNeedStop = isNeedStop_;
             copiedFilesCount = 0;
 

@@ -41,14 +41,14 @@ namespace Stealth.Models
         }
         private static void FilteredProfiles_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            RefreshConters();
+            RefreshCounters();
         }
         private static void Profiles_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            RefreshConters();
+            RefreshCounters();
         }
 
-        private static void RefreshConters()
+        private static void RefreshCounters()
         {
             instance.OnPropertyChanged(nameof(AllProfilesCount));
             instance.OnPropertyChanged(nameof(VisibleProfilesCount));
